@@ -58,6 +58,14 @@ public class GamePiZero : IDisposable
         _game = null;
     }
 
+    /// <summary>
+    /// Ends the loop after the current frame, so Run returns.
+    /// </summary>
+    public void Exit()
+    {
+        _running = false;
+    }
+
     public GamePiZeroInput Input_Up { get; private set; } = new();
     public GamePiZeroInput Input_Down { get; private set; } = new();
     public GamePiZeroInput Input_Left { get; private set; } = new();

@@ -49,7 +49,8 @@ internal sealed class GamePiZeroST7789 : IGamePiZeroDevice
         _i2c = I2cDevice.Create(new I2cConnectionSettings(1, 0x43));
         _ina219 = new(_i2c);
 
-        _gpio = new GpioController(PinNumberingScheme.Logical);
+        // System.Device.Gpio 4 numbers pins logically (BCM) only; PinNumberingScheme is gone.
+        _gpio = new GpioController();
 
         SpiConnectionSettings spiSettings = new SpiConnectionSettings(0, 0)
         {
