@@ -54,8 +54,7 @@ public class VirtualKeyboard : Game
     private Action<string?>? _callback;
 
     /// <summary>
-    /// The callback is kept until the next ShowDialog, so one stored callback can run more than
-    /// once if input keeps arriving while the keyboard is updated.
+    /// The callback is answered once, with the value on OK or null on cancel.
     /// </summary>
     public void ShowDialog(Action<string?> callback)
     {
@@ -89,21 +88,22 @@ public class VirtualKeyboard : Game
 
     protected virtual void OnSubmit()
     {
-        if (_callback is not null)
-        {
-            _callback(Value);
-        }
-
-        DialogActive = false;
+        Answer(Value);
     }
 
     protected virtual void OnCancel()
     {
-        if (_callback is not null)
-        {
-            _callback(null);
-        }
+        Answer(null);
+    }
 
+    /// <summary>
+    /// The callback is dropped before it runs, so a later OK or cancel cannot answer it again.
+    /// </summary>
+    private void Answer(string? value)
+    {
+        Action<string?>? callback = _callback;
+        _callback = null;
+        callback?.Invoke(value);
         DialogActive = false;
     }
 

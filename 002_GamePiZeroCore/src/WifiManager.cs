@@ -50,14 +50,13 @@ public sealed class WifiManager
                 connected));
         }
 
-        // Each SSID appears once, as its strongest entry. The connected network comes first, then
-        // the rest by signal. When one SSID is reported by several access points, the connected
-        // flag comes from the strongest of them, which need not be the one in use.
+        // Each SSID appears once, as its strongest entry, connected when any of its access points
+        // is in use. The connected network comes first, then the rest by signal.
         return networks
             .GroupBy(x => x.Ssid)
             .Select(g => g
                 .OrderByDescending(x => x.Signal)
-                .First())
+                .First() with { Connected = g.Any(x => x.Connected) })
             .OrderByDescending(x => x.Connected)
             .ThenByDescending(x => x.Signal)
             .ToList();
@@ -185,10 +184,10 @@ public sealed class WifiManager
         using var process = Process.Start(startInfo)
                             ?? throw new InvalidOperationException("nmcli konnte nicht gestartet werden.");
 
-        // stdout is read to the end before stderr. With a lot of output on stderr, nmcli can block
-        // on a full pipe while stdout is still open.
+        // stderr is read alongside stdout, so a full stderr pipe cannot block nmcli.
+        Task<string> stderrTask = process.StandardError.ReadToEndAsync();
         string stdout = process.StandardOutput.ReadToEnd();
-        string stderr = process.StandardError.ReadToEnd();
+        string stderr = stderrTask.GetAwaiter().GetResult();
 
         process.WaitForExit();
 

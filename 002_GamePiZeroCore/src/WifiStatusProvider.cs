@@ -99,13 +99,12 @@ public sealed class WifiStatusProvider
             return null;
         }
 
-        // The timeout also covers reading stdout. If it runs out here, the cancellation escapes
-        // and the task faults rather than returning null.
-        string stdout =
-            await process.StandardOutput.ReadToEndAsync(cts.Token);
+        string stdout;
 
+        // The timeout covers reading stdout and waiting for the exit; on either, nmcli is ended.
         try
         {
+            stdout = await process.StandardOutput.ReadToEndAsync(cts.Token);
             await process.WaitForExitAsync(cts.Token);
         }
         catch (OperationCanceledException)

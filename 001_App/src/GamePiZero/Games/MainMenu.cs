@@ -11,6 +11,7 @@ public class MainMenu : Game
     private const int SettingsEntry = 0;
     private static readonly string[] Entries = ["Settings", "Exit"];
 
+    private readonly WifiStatusProvider _wifiStatus = new();
     private int _selected;
 
     public override void Load(Core.GamePiZero context)
@@ -53,6 +54,10 @@ public class MainMenu : Game
 
             context.Font.DrawText(context, Entries[i], 16, y);
         }
+
+        _wifiStatus.Update();
+        WifiStatus? wifi = _wifiStatus.Current;
+        context.Font.DrawText(context, wifi is null ? "WiFi: none" : $"WiFi: {wifi.Ssid} {wifi.Signal}", 8, 204);
 
         // The charset has no '%', so the percent stands alone and '+' marks charging.
         string charging = context.Device.BatteryCharging ? " +" : "";
