@@ -95,6 +95,9 @@ public class GameFont
 
         int xStep = (Width + Spacing) * scaling;
         int yStep = (Height + LineSpacing) * scaling;
+        // The fit checks use the scaled glyph size, so nothing is drawn outside the box.
+        int glyphWidth = Width * scaling;
+        int glyphHeight = Height * scaling;
 
         foreach (char c in text)
         {
@@ -103,29 +106,28 @@ public class GameFont
                 x = startX;
                 y += yStep;
 
-                // These fit checks use the unscaled glyph size, while the steps are scaled.
-                if (y + Height > bottom)
+                if (y + glyphHeight > bottom)
                     return;
 
                 continue;
             }
 
             // Zeilenumbruch
-            if (wrap && x + Width > right)
+            if (wrap && x + glyphWidth > right)
             {
                 x = startX;
                 y += yStep;
 
-                if (y + Height > bottom)
+                if (y + glyphHeight > bottom)
                     return;
             }
 
             // Ohne Umbruch nur Zeichen verarbeiten, die noch hineinpassen
-            if (!wrap && x + Width > right)
+            if (!wrap && x + glyphWidth > right)
                 continue;
 
             // Nicht mehr sichtbar im Textrahmen
-            if (y + Height > bottom)
+            if (y + glyphHeight > bottom)
                 return;
 
             if (_charset.TryGetValue(c, out int layer))

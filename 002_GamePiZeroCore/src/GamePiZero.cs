@@ -471,8 +471,8 @@ public class GamePiZero : IDisposable
         // 10, ry 10, dy 6 gives round(10 * 0.8) = 8, a 17-pixel span.
         for (int dy = -radiusY; dy <= radiusY; dy++)
         {
-            // With radiusY 0 and radiusX > 0 this divides 0 by 0 and gives NaN.
-            double xMaxNorm = 1.0 - (double)(dy * dy) / (double)(radiusY * radiusY);
+            // With radiusY 0 the only row is dy 0, whose full half-width is radiusX.
+            double xMaxNorm = 1.0 - (double)(dy * dy) / Math.Max(1, radiusY * radiusY);
 
             if (xMaxNorm < 0)
                 continue;
@@ -512,7 +512,7 @@ public class GamePiZero : IDisposable
 
         for (int dy = -radiusY; dy <= radiusY; dy++)
         {
-            double xMaxNorm = 1.0 - (double)(dy * dy) / (double)(radiusY * radiusY);
+            double xMaxNorm = 1.0 - (double)(dy * dy) / Math.Max(1, radiusY * radiusY);
 
             if (xMaxNorm < 0)
                 continue;
