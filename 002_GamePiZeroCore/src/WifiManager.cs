@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Text.RegularExpressions;
 
 namespace GamePiZero.Core;
 
@@ -199,14 +200,14 @@ public sealed class WifiManager
     }
 
     /// <summary>
-    /// Wraps the value in double quotes and escapes backslashes and quotes, so an SSID or password
-    /// with spaces stays a single argument.
+    /// Wraps the value in double quotes and escapes quotes, so an SSID or password with spaces
+    /// stays a single argument. Only backslashes before a quote or the end are doubled, since the
+    /// argument parser keeps all others as they are.
     /// </summary>
     private static string Quote(string value)
     {
         return "\"" +
-               value
-                   .Replace("\\", "\\\\")
+               Regex.Replace(value, @"(\\*)(?=""|\z)", "$1$1")
                    .Replace("\"", "\\\"") +
                "\"";
     }

@@ -4,7 +4,11 @@ namespace System.Device.I2c;
 
 public sealed record I2cConnectionSettings(int BusId, int DeviceAddress);
 
-public sealed class I2cDevice
+public sealed class I2cDevice : IDisposable
 {
     public static I2cDevice Create(I2cConnectionSettings settings) => new();
+
+    public void Dispose()
+    {
+    }
 }

@@ -6,7 +6,7 @@ using UnitsNet;
 
 namespace Iot.Device.Adc;
 
-public sealed class Ina219
+public sealed class Ina219 : IDisposable
 {
     public Ina219(I2cDevice device)
     {
@@ -22,4 +22,8 @@ public sealed class Ina219
     private static double Read(string variable)
         => double.TryParse(Environment.GetEnvironmentVariable(variable), NumberStyles.Float,
             CultureInfo.InvariantCulture, out double value) ? value : 0;
+
+    public void Dispose()
+    {
+    }
 }

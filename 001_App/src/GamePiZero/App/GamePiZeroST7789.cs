@@ -143,11 +143,14 @@ internal sealed class GamePiZeroST7789 : IGamePiZeroDevice
     public void Dispose()
     {
         if (_disposed) return;
-        // Turning the backlight off is best effort so that a failing pin write cannot stop the SPI
-        // and GPIO handles from being released.
+        // Turning the backlight off is best effort so that a failing pin write cannot stop the SPI,
+        // GPIO and I2C handles from being released.
         try { _gpio.Write(BacklightPin, PinValue.Low); } catch { }
         _spi.Dispose();
         _gpio.Dispose();
+        // The INA219 leaves its I2C device open, so both are released.
+        _ina219.Dispose();
+        _i2c.Dispose();
         _disposed = true;
     }
 
