@@ -155,6 +155,7 @@ public class GamePiZero : IDisposable
             Thread.Sleep(_device.LoopDelay);
         }
 
+        QuitGame();
         _menu.Unload(this);
         _keyboard.Unload(this);
     }
